@@ -90,8 +90,8 @@ public sealed class MainForm : Form
         _settings = AppSettings.Load();
 
         _serverCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        _userBox = new TextBox { PlaceholderText = "Username" };
-        _passBox = new TextBox { PlaceholderText = "Password", UseSystemPasswordChar = true };
+        _userBox = new TextBox();
+        _passBox = new TextBox { UseSystemPasswordChar = true };
         _connectBtn = new Button { Text = "Connect" };
         _disconnectBtn = new Button { Text = "Disconnect", Enabled = false };
         _downloadBtn = new Button { Text = "Download .ovpn" };
