@@ -56,8 +56,8 @@ public sealed class MainForm : Form
 
     private sealed record Server(string Name, string Host, string Display)
     {
-        public string ClientUrl =>
-            $"https://panel.solrolio.example/script/client.php?ip={Uri.EscapeDataString(Host)}&name={Uri.EscapeDataString(Name)}";
+        public string ClientUrl(string? panelUrl) =>
+            $"{panelUrl ?? "https://panel.solrolio.example"}/script/client.php?ip={Uri.EscapeDataString(Host)}&name={Uri.EscapeDataString(Name)}";
     }
 
     /// <summary>
@@ -263,7 +263,7 @@ public sealed class MainForm : Form
     private async Task DownloadOvpnAsync()
     {
         var server = Servers[_serverCombo.SelectedIndex];
-        var url = server.ClientUrl;
+        var url = server.ClientUrl(_settings.PanelUrl);
 
         using var sfd = new SaveFileDialog
         {
@@ -343,7 +343,7 @@ public sealed class MainForm : Form
             var ovpnPath = Path.Combine(_sessionDir, "profile.ovpn");
             var authPath = Path.Combine(_sessionDir, "auth.txt");
 
-            var url = server.ClientUrl;
+            var url = server.ClientUrl(_settings.PanelUrl);
             AppendLog($"Downloading profile: {url}");
             var content = await _http.GetStringAsync(url);
             await File.WriteAllTextAsync(ovpnPath, content, Utf8NoBom);
@@ -670,6 +670,8 @@ public sealed class MainForm : Form
         public string? OpenVpnExePath { get; set; }
         public string? LastUsername { get; set; }
         public string? LastServerName { get; set; }
+        // Unset, the provider's panel is used. A run here points it at stubs/panel.py.
+        public string? PanelUrl { get; set; }
 
         private static string SettingsDir =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DormeNia");

@@ -32,7 +32,8 @@ internal sealed class Window : IDisposable
             _panel = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Stubs, "panel.py")}\" 0")
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
             });
             settingsJson = JsonSerializer.Serialize(new { PanelUrl = _panel.StandardOutput.ReadLine(), OpenVpnExePath = Path.Combine(Stubs, "openvpn") });
         }
@@ -78,7 +79,7 @@ internal sealed class Window : IDisposable
             foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != Form && f.Visible).ToList())
             {
                 var buttons = Controls(dialog).OfType<Button>().ToList();
-                var nameBox = Controls(dialog).OfType<ComboBox>().FirstOrDefault();
+                var nameBox = Controls(dialog).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
                 if (nameBox is not null && fileName is not null) nameBox.Text = fileName;
                 var answer = nameBox is not null && fileName is null
                     ? buttons.First(b => b.Text == "Cancel")
