@@ -53,6 +53,14 @@ internal sealed class Window : IDisposable
     public string Status => Find<Label>(l => l.Text.StartsWith("Status:")).Text;
     public Button Button(string text) => Find<Button>(b => b.Text == text);
 
+    /// <summary>Fills in the username and password, and clicks Connect.</summary>
+    public void Connect(string username, string password)
+    {
+        Username.Text = username;
+        Password.Text = password;
+        Button("Connect").PerformClick();
+    }
+
     public T Find<T>(Func<T, bool> match) where T : Control => Controls(Form).OfType<T>().First(match);
 
     /// <summary>Pumps the message loop until done holds, failing after 15 seconds.</summary>
