@@ -370,11 +370,11 @@ public sealed class MainForm : Form
             // A null or blank Data marks end of stream or an empty line, and is skipped.
             _openVpnProc.OutputDataReceived += (_, e) =>
             {
-                if (!string.IsNullOrWhiteSpace(e.Data)) HandleOpenVpnLine(e.Data, isErr: false);
+                if (!string.IsNullOrWhiteSpace(e.Data)) HandleOpenVpnLine(e.Data, isErr: false, server);
             };
             _openVpnProc.ErrorDataReceived += (_, e) =>
             {
-                if (!string.IsNullOrWhiteSpace(e.Data)) HandleOpenVpnLine(e.Data, isErr: true);
+                if (!string.IsNullOrWhiteSpace(e.Data)) HandleOpenVpnLine(e.Data, isErr: true, server);
             };
             _openVpnProc.Exited += (_, _) =>
             {
@@ -424,7 +424,7 @@ public sealed class MainForm : Form
     /// thread. Checks run in order and the first match wins, so a line holding both "AUTH_FAILED"
     /// and "Exiting" counts as an authentication failure.
     /// </summary>
-    private void HandleOpenVpnLine(string line, bool isErr)
+    private void HandleOpenVpnLine(string line, bool isErr, Server server)
     {
         AppendLog((isErr ? "[ERR] " : "") + line);
 
@@ -439,9 +439,8 @@ public sealed class MainForm : Form
             if (_state != ConnectionState.Connected)
             {
                 _connectedAtUtc = DateTime.UtcNow;
-                // The label comes from the current combo selection, not from the server used when
-                // connecting.
-                SetState(ConnectionState.Connected, Servers[_serverCombo.SelectedIndex].Display ?? "");
+                // The label names the server used when connecting, whatever the combo shows now.
+                SetState(ConnectionState.Connected, server.Display);
             }
 
             return;
@@ -560,10 +559,11 @@ public sealed class MainForm : Form
             return;
         }
 
-        // The colons are escaped because TimeSpan custom formats need literal characters escaped.
-        // hh is the hours part only (0–23), so 25 h 3 m shows as 01:03:00.
+        // The colon is escaped because TimeSpan custom formats need literal characters escaped.
+        // The hours are whole hours, so 25 h 3 m shows as 25:03:00.
+        var uptime = DateTime.UtcNow - _connectedAtUtc.GetValueOrDefault();
         var statusText = _state == ConnectionState.Connected && _connectedAtUtc is not null
-            ? $"Connected ({DateTime.UtcNow - _connectedAtUtc.Value:hh\\:mm\\:ss}) – {_statusBase}"
+            ? $"Connected ({(int)uptime.TotalHours:00}:{uptime:mm\\:ss}) – {_statusBase}"
             : _statusBase;
 
         _status.Text = $"Status: {statusText}";

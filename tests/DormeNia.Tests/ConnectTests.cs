@@ -16,6 +16,7 @@ public class ConnectTests
         window.Servers.SelectedItem = "Japan";
 
         window.Connect("alice", "wonderland-42");
+        window.Servers.SelectedItem = "France";
         window.Until(() => window.Status.StartsWith("Status: Connected ("), "Connected");
 
         Assert.EndsWith(") – Japan", window.Status);
