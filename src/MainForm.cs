@@ -242,6 +242,9 @@ public sealed class MainForm : Form
         // The window was hidden while minimized, so it is shown first and then restored to Normal.
         Show();
         WindowState = FormWindowState.Normal;
+        // Mono skips the grid's layout while the window is hidden, which would leave the log at its
+        // minimized height.
+        Controls[0].PerformLayout();
         Activate();
     }
 

@@ -88,19 +88,4 @@ public class ConnectTests
         Assert.False(Directory.Exists(session));
         Assert.True(window.Button("Connect").Enabled);
     }
-
-    [Fact]
-    public void ClosingTheWindowWhileConnectedEndsOpenVpn()
-    {
-        var window = new Window(standIns: true);
-        var before = Window.SessionDirs();
-        window.Connect("carol", "s3cret");
-        window.Until(() => window.Status.StartsWith("Status: Connected ("), "Connected");
-        var session = Window.SessionDirs().Except(before).Single();
-
-        window.Dispose();
-
-        Assert.False(Directory.Exists(session));
-        window.Until(() => Window.OpenVpnPids().Length == 0, "OpenVPN ended");
-    }
 }

@@ -24,6 +24,10 @@ internal sealed class Window : IDisposable
     private readonly Process? _panel;
     private System.Windows.Forms.Timer? _answerer;
 
+    // Mono keeps LocalMachine in files under MONO_REGISTRY_PATH, read when the registry is first
+    // touched, so it is set before any window looks up OpenVPN.
+    static Window() => Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "DormeNiaTests", "registry"));
+
     public Window(string? settingsJson = null, bool standIns = false)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
@@ -81,6 +85,7 @@ internal sealed class Window : IDisposable
     /// </summary>
     public void Answer(string? fileName = null)
     {
+        _answerer?.Dispose();
         _answerer = new System.Windows.Forms.Timer { Interval = 100 };
         _answerer.Tick += (_, _) =>
         {
@@ -106,12 +111,17 @@ internal sealed class Window : IDisposable
         return Directory.Exists(root) ? Directory.GetDirectories(root) : [];
     }
 
-    /// <summary>The process ids of the stubs/openvpn stand-ins that run now.</summary>
-    public static int[] OpenVpnPids() =>
-        Directory.GetDirectories("/proc")
-            .Where(p => int.TryParse(Path.GetFileName(p), out _) && ReadOrEmpty(Path.Combine(p, "cmdline")).Contains("stubs/openvpn"))
+    /// <summary>The process ids of the stubs/openvpn stand-ins that this test run started and that run now.</summary>
+    public static int[] OpenVpnPids()
+    {
+        var self = Process.GetCurrentProcess().Id.ToString();
+        // In /proc/PID/stat the parent's id is the second field after the command's closing parenthesis.
+        return Directory.GetDirectories("/proc")
+            .Where(p => ReadOrEmpty(Path.Combine(p, "cmdline")).Contains("stubs/openvpn")
+                        && ReadOrEmpty(Path.Combine(p, "stat")).Split(')').Last().Split(' ').ElementAtOrDefault(2) == self)
             .Select(p => int.Parse(Path.GetFileName(p)))
             .ToArray();
+    }
 
     public void Dispose()
     {
