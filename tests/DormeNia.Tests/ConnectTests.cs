@@ -12,15 +12,13 @@ public class ConnectTests
     public void ConnectsToTheChosenServerAndDisconnects()
     {
         using var window = new Window(standIns: true);
-        var before = Window.SessionDirs();
         window.Servers.SelectedItem = "Japan";
 
         window.Connect("alice", "wonderland-42");
         window.Servers.SelectedItem = "France";
-        window.Until(() => window.Status.StartsWith("Status: Connected ("), "Connected");
+        var session = window.WaitConnected();
 
         Assert.EndsWith(") – Japan", window.Status);
-        var session = Window.SessionDirs().Except(before).Single();
         Assert.Contains("remote japan.solrolio.example 1194", File.ReadAllText(Path.Combine(session, "profile.ovpn")));
         Assert.Equal(Encoding.ASCII.GetBytes("alice\r\nwonderland-42\r\n"), File.ReadAllBytes(Path.Combine(session, "auth.txt")));
         Assert.False(window.Button("Connect").Enabled);
@@ -76,10 +74,8 @@ public class ConnectTests
     public void OpenVpnEndedFromOutsideResetsTheWindow()
     {
         using var window = new Window(standIns: true);
-        var before = Window.SessionDirs();
         window.Connect("bob", "hunter2 x");
-        window.Until(() => window.Status.StartsWith("Status: Connected ("), "Connected");
-        var session = Window.SessionDirs().Except(before).Single();
+        var session = window.WaitConnected();
 
         Process.Start("kill", Window.OpenVpnPids().Single().ToString()).WaitForExit();
         window.Until(() => window.Log.Contains("OpenVPN process exited.") && window.Log.Contains("SIGTERM[hard,] received"), "OpenVPN exited");

@@ -12,10 +12,8 @@ public class TrayTests
     public void MinimizeHidesToTheTrayShowRestoresAndExitEndsOpenVpn()
     {
         using var window = new Window(standIns: true);
-        var before = Window.SessionDirs();
         window.Connect("alice", "wonderland-42");
-        window.Until(() => window.Status.StartsWith("Status: Connected ("), "Connected");
-        var session = Window.SessionDirs().Except(before).Single();
+        var session = window.WaitConnected();
         var menu = (ContextMenuStrip)typeof(MainForm).GetField("_trayMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window.Form);
         ToolStripItem Item(string text) => menu.Items.Cast<ToolStripItem>().First(i => i.Text == text);
 

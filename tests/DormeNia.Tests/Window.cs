@@ -16,13 +16,14 @@ namespace DormeNia.Tests;
 /// </summary>
 internal sealed class Window : IDisposable
 {
-    public static string Stubs => FindStubs();
+    public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
     public readonly string Config = Path.Combine(Path.GetTempPath(), "DormeNiaTests", Guid.NewGuid().ToString("N"));
     public readonly MainForm Form;
     /// <summary>The captions of the dialogs that Answer closed, in order.</summary>
     public readonly List<string> Dialogs = new();
     private readonly Process? _panel;
     private System.Windows.Forms.Timer? _answerer;
+    private string[] _sessionsBeforeConnect = [];
 
     // Mono keeps LocalMachine in files under MONO_REGISTRY_PATH, read when the registry is first
     // touched, so it is set before any window looks up OpenVPN.
@@ -62,7 +63,15 @@ internal sealed class Window : IDisposable
     {
         Username.Text = username;
         Password.Text = password;
+        _sessionsBeforeConnect = SessionDirs();
         Button("Connect").PerformClick();
+    }
+
+    /// <summary>Waits for Connected and returns the session folder that the last Connect made.</summary>
+    public string WaitConnected()
+    {
+        Until(() => Status.StartsWith("Status: Connected ("), "Connected");
+        return SessionDirs().Except(_sessionsBeforeConnect).Single();
     }
 
     public T Find<T>(Func<T, bool> match) where T : Control => Controls(Form).OfType<T>().First(match);
@@ -144,13 +153,5 @@ internal sealed class Window : IDisposable
     {
         try { return File.ReadAllText(path); }
         catch (IOException) { return ""; }
-        catch (UnauthorizedAccessException) { return ""; }
-    }
-
-    private static string FindStubs()
-    {
-        var dir = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-        return Path.Combine(dir, "stubs");
     }
 }
