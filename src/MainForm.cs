@@ -673,7 +673,6 @@ public sealed class MainForm : Form
         public string? OpenVpnExePath { get; set; }
         public string? LastUsername { get; set; }
         public string? LastServerName { get; set; }
-        // Unset, the provider's panel is used. A run here points it at stubs/panel.py.
         public string? PanelUrl { get; set; }
 
         private static string SettingsDir =>
