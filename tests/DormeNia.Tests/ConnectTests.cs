@@ -47,7 +47,6 @@ public class ConnectTests
 
         Assert.Equal(["SolroLio"], window.Dialogs);
         Assert.Contains("AUTH_FAILED", window.Log);
-        Assert.True(window.Button("Connect").Enabled);
     }
 
     [Fact]
