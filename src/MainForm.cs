@@ -388,6 +388,7 @@ public sealed class MainForm : Form
                 {
                     AppendLog("OpenVPN process exited.");
                     CleanupSessionFiles();
+                    _openVpnProc?.Dispose();
                     _openVpnProc = null;
                     _disconnectBtn.Enabled = false;
                     _connectBtn.Enabled = true;
@@ -413,6 +414,7 @@ public sealed class MainForm : Form
             // The session folder may already hold the auth file when a later step fails, so it is
             // removed here too.
             CleanupSessionFiles();
+            _openVpnProc?.Dispose();
             _openVpnProc = null;
             _disconnectBtn.Enabled = false;
             _connectBtn.Enabled = true;
@@ -493,8 +495,10 @@ public sealed class MainForm : Form
         finally
         {
             // The reset happens in finally, so the UI returns to Disconnected even when Kill
-            // throws.
+            // throws. Dispose also stops Exited, whose BeginInvoke would throw once a closing
+            // window is gone.
             CleanupSessionFiles();
+            _openVpnProc?.Dispose();
             _openVpnProc = null;
             _disconnectBtn.Enabled = false;
             _connectBtn.Enabled = true;
