@@ -34,7 +34,7 @@ public sealed class MainForm : Form
     private ToolStripMenuItem? _trayConnect;
     private ToolStripMenuItem? _trayDisconnect;
     private readonly System.Windows.Forms.Timer _uiTimer;
-    private TextBox? _openVpnPathLabel;
+    private TextBox? _openVpnPathBox;
     private string? _sessionDir;
     private Process? _openVpnProc;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
@@ -145,13 +145,13 @@ public sealed class MainForm : Form
         grid.Controls.Add(_passBox, 1, 2);
 
         grid.Controls.Add(new Label { Text = "OpenVPN", AutoSize = true }, 0, 3);
-        _openVpnPathLabel = new TextBox
+        _openVpnPathBox = new TextBox
         {
             ReadOnly = true,
             Dock = DockStyle.Fill
         };
-        _openVpnPathLabel.Text = ResolveOpenVpnPath(_settings.OpenVpnExePath) ?? "(Not found)";
-        grid.Controls.Add(_openVpnPathLabel, 1, 3);
+        _openVpnPathBox.Text = ResolveOpenVpnPath(_settings.OpenVpnExePath) ?? "(Not found)";
+        grid.Controls.Add(_openVpnPathBox, 1, 3);
         _openvpnBrowseBtn.Dock = DockStyle.Fill;
         grid.Controls.Add(_openvpnBrowseBtn, 2, 3);
         _downloadBtn.Dock = DockStyle.Fill;
@@ -177,7 +177,7 @@ public sealed class MainForm : Form
         _connectBtn.Click += async (_, _) => await ConnectAsync();
         _disconnectBtn.Click += (_, _) => Disconnect();
         _downloadBtn.Click += async (_, _) => await DownloadOvpnAsync();
-        _openvpnBrowseBtn.Click += (_, _) => BrowseOpenVpn(_openVpnPathLabel);
+        _openvpnBrowseBtn.Click += (_, _) => BrowseOpenVpn(_openVpnPathBox);
 
         // Minimizing hides the window to the tray instead of the taskbar.
         Resize += (_, _) =>
@@ -248,7 +248,7 @@ public sealed class MainForm : Form
         Activate();
     }
 
-    private void BrowseOpenVpn(TextBox openVpnPathLabel)
+    private void BrowseOpenVpn(TextBox openVpnPathBox)
     {
         using var dlg = new OpenFileDialog
         {
@@ -259,8 +259,8 @@ public sealed class MainForm : Form
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         _settings.OpenVpnExePath = dlg.FileName;
         _settings.Save();
-        openVpnPathLabel.Text = ResolveOpenVpnPath(_settings.OpenVpnExePath) ?? "(Not found)";
-        AppendLog($"OpenVPN path set to: {openVpnPathLabel.Text}");
+        openVpnPathBox.Text = ResolveOpenVpnPath(_settings.OpenVpnExePath) ?? "(Not found)";
+        AppendLog($"OpenVPN path set to: {openVpnPathBox.Text}");
     }
 
     private async Task DownloadOvpnAsync()
@@ -314,7 +314,7 @@ public sealed class MainForm : Form
         }
 
         var openvpn = ResolveOpenVpnPath(_settings.OpenVpnExePath);
-        if (_openVpnPathLabel is not null) _openVpnPathLabel.Text = openvpn ?? "(Not found)";
+        if (_openVpnPathBox is not null) _openVpnPathBox.Text = openvpn ?? "(Not found)";
 
         if (openvpn is null)
         {
