@@ -26,7 +26,7 @@ public sealed class MainForm : Form
     private readonly Button _connectBtn;
     private readonly Button _disconnectBtn;
     private readonly Button _downloadBtn;
-    private readonly Button _openvpnBrowseBtn;
+    private readonly Button _openVpnBrowseBtn;
     private readonly Label _status;
     private readonly TextBox _logBox;
     private readonly NotifyIcon _trayIcon;
@@ -95,7 +95,7 @@ public sealed class MainForm : Form
         _connectBtn = new Button { Text = "Connect" };
         _disconnectBtn = new Button { Text = "Disconnect", Enabled = false };
         _downloadBtn = new Button { Text = "Download .ovpn" };
-        _openvpnBrowseBtn = new Button { Text = "Locate OpenVPN…" };
+        _openVpnBrowseBtn = new Button { Text = "Locate OpenVPN…" };
         _status = new Label { AutoSize = true, Text = "Status: Idle" };
         _logBox = new TextBox
         {
@@ -152,8 +152,8 @@ public sealed class MainForm : Form
         };
         _openVpnPathBox.Text = ResolveOpenVpnPath(_settings.OpenVpnExePath) ?? "(Not found)";
         grid.Controls.Add(_openVpnPathBox, 1, 3);
-        _openvpnBrowseBtn.Dock = DockStyle.Fill;
-        grid.Controls.Add(_openvpnBrowseBtn, 2, 3);
+        _openVpnBrowseBtn.Dock = DockStyle.Fill;
+        grid.Controls.Add(_openVpnBrowseBtn, 2, 3);
         _downloadBtn.Dock = DockStyle.Fill;
         grid.Controls.Add(_downloadBtn, 3, 3);
 
@@ -177,7 +177,7 @@ public sealed class MainForm : Form
         _connectBtn.Click += async (_, _) => await ConnectAsync();
         _disconnectBtn.Click += (_, _) => Disconnect();
         _downloadBtn.Click += async (_, _) => await DownloadOvpnAsync();
-        _openvpnBrowseBtn.Click += (_, _) => BrowseOpenVpn(_openVpnPathBox);
+        _openVpnBrowseBtn.Click += (_, _) => BrowseOpenVpn(_openVpnPathBox);
 
         // Minimizing hides the window to the tray instead of the taskbar.
         Resize += (_, _) =>
