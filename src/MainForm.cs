@@ -433,11 +433,11 @@ public sealed class MainForm : Form
     {
         AppendLog((isErr ? "[ERR] " : "") + line);
 
-        var l = line.Trim();
-        if (l.Length == 0) return;
+        var trimmed = line.Trim();
+        if (trimmed.Length == 0) return;
 
         // Heuristics to decide connected/authenticated/error states.
-        if (l.Contains("Initialization Sequence Completed", StringComparison.OrdinalIgnoreCase))
+        if (trimmed.Contains("Initialization Sequence Completed", StringComparison.OrdinalIgnoreCase))
         {
             // The uptime start is taken only on the first transition, so a repeated completion
             // line does not reset the counter.
@@ -450,7 +450,7 @@ public sealed class MainForm : Form
 
             return;
         }
-        if (l.Contains("AUTH_FAILED", StringComparison.OrdinalIgnoreCase))
+        if (trimmed.Contains("AUTH_FAILED", StringComparison.OrdinalIgnoreCase))
         {
             _connectedAtUtc = null;
             SetState(ConnectionState.Error, "Authentication failed");
@@ -466,9 +466,9 @@ public sealed class MainForm : Form
             }));
             return;
         }
-        if (l.Contains("Exiting", StringComparison.OrdinalIgnoreCase) ||
-            l.Contains("SIGTERM", StringComparison.OrdinalIgnoreCase) ||
-            l.Contains("Inactivity timeout", StringComparison.OrdinalIgnoreCase))
+        if (trimmed.Contains("Exiting", StringComparison.OrdinalIgnoreCase) ||
+            trimmed.Contains("SIGTERM", StringComparison.OrdinalIgnoreCase) ||
+            trimmed.Contains("Inactivity timeout", StringComparison.OrdinalIgnoreCase))
         {
             // Only the displayed state changes here. The process handle stays set until Exited or
             // Disconnect clears it, so Connect stays disabled.
