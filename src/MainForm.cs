@@ -5,7 +5,6 @@ using System.IO;
 using System.Drawing;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Text;
 using System.Text.Json;
